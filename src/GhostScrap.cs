@@ -137,4 +137,21 @@ internal sealed partial class GhostScrap {
         // Cleared so the next active tick logs its summary again.
         lastSummary = null;
     }
+
+    /// <summary>
+    /// The see-through material of one side, made on first use and kept in its field.
+    /// </summary>
+    private Material Mat(bool ceiling) {
+        Material m = ceiling ? ceilingMat : floorMat;
+        if (m != null) { return m; }
+        Color tint = ceiling ? CeilingTint : FloorTint;
+        tint.a = Opacity;
+        m = new Material(Shader.Find("HDRP/Lit")) { name = ceiling ? "Ghost (ceiling)" : "Ghost (floor)" };
+        m.SetColor("_BaseColor", tint);
+        // HDRP draws the alpha only on a transparent surface: surface type 1 and its keyword.
+        m.SetFloat("_SurfaceType", 1f);
+        m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
+        if (ceiling) { ceilingMat = m; } else { floorMat = m; }
+        return m;
+    }
 }

@@ -12,7 +12,6 @@ using HarmonyLib;
 using LethalLevelLoader;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Audio;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 using Random = System.Random;

@@ -10,8 +10,6 @@ using BepInEx.Configuration;
 // collect sound is swapped for gold pieces. itemProperties are one asset shared by the
 // whole game, so a piece is remembered by identity.
 
-namespace CosmicWeather
-{
     internal static class GoldScrap
     {
         internal static ConfigEntry<bool> Enabled, CustomSound;
@@ -227,4 +225,3 @@ namespace CosmicWeather
             }
         }
     }
-}

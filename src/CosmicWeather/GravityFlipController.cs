@@ -6,8 +6,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using GameNetcodeStuff;
 
-namespace CosmicWeather
-{
     /// <summary>
     /// Drives the gravity weather on every client: each player's flip state, the local body's
     /// transition sounds, the warning shake, the music, the light colour and the gold scrap tick.
@@ -234,4 +232,3 @@ namespace CosmicWeather
             rig.rotation = inverted * body.rotation * s.BaseLocal;
         }
     }
-}

@@ -3,8 +3,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 
-namespace CosmicWeather
-{
     internal static class SpeedyWeather
     {
         public const string Name = "Speedy";
@@ -66,4 +64,3 @@ namespace CosmicWeather
             CosmicPlugin.Log.LogInfo("Speedy installed as weather id " + existing);
         }
     }
-}
