@@ -180,7 +180,8 @@ namespace UnityEngine
                 if (d is Transform t)
                 {
                     copy.transform = t;
-                    t.children.Clear();
+                    // The clone shares the source's list; the copy gets its own.
+                    t.children = new List<Transform>();
                     t.parentTransform = null;
                 }
                 map[c] = d;
@@ -281,7 +282,7 @@ namespace UnityEngine
 
     public class Transform : Component, IEnumerable
     {
-        internal readonly List<Transform> children = new List<Transform>();
+        internal List<Transform> children = new List<Transform>();
         internal Transform parentTransform;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
