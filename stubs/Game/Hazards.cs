@@ -59,13 +59,11 @@ public class Turret : NetworkBehaviour
 
 /// <summary>
 /// A mine that goes off when a living player comes within TriggerDistance of it. The blast is
-/// a metre above the mine and hurts players within BlastRadius of it.
+/// a metre above the mine.
 /// </summary>
 public class Landmine : NetworkBehaviour
 {
     private const float TriggerDistance = 1f;
-    private const float BlastRadius = 3f;
-    private const int BlastDamage = 50;
 
     public bool hasExploded;
     /// <summary>
@@ -98,12 +96,6 @@ public class Landmine : NetworkBehaviour
         hasExploded = true;
         blastPosition = transform.position + Vector3.up;
         Console.WriteLine("mine #" + NetworkObjectId + " blast at " + blastPosition);
-        StartOfRound round = StartOfRound.Instance;
-        if (round == null)
-            return;
-        foreach (PlayerControllerB p in round.allPlayerScripts)
-            if (p != null && Vector3.Distance(p.transform.position + new Vector3(0f, 1f, 0f), blastPosition) < BlastRadius)
-                p.DamagePlayer(BlastDamage, true, true, CauseOfDeath.Blast, 0, false, default);
     }
 }
 

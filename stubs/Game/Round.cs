@@ -265,7 +265,8 @@ public class RoundManager : MonoBehaviour
         var values = new List<int>();
         for (int i = 0; i < count; i++)
         {
-            Item item = spawnableScrap[rng.Next(spawnableScrap.Count)];
+            // Every item once while the count allows, then drawn at random.
+            Item item = spawnableScrap[i < spawnableScrap.Count ? i : rng.Next(spawnableScrap.Count)];
             Vector3 node = nodes[rng.Next(nodes.Count)].transform.position;
             // A little off the node and above it, so pieces at one node don't stack, and fall.
             var at = new Vector3(node.x + (float)(rng.NextDouble() * 2 - 1), node.y + 0.5f, node.z + (float)(rng.NextDouble() * 2 - 1));
