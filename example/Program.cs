@@ -82,7 +82,7 @@ static class Program
             line += $" | {text.name} {text.text}";
         RawImage filter = Object.FindObjectsOfType<RawImage>().FirstOrDefault(r => r.name == "SpeedyCometFilter" && r.enabled);
         if (filter != null) line += $" | filter {filter.color.a:F2}";
-        if (w.Round.currentLevel.currentWeather != LevelWeatherType.None) line += $" | lights {w.Manager.allPoweredLights[0].color}";
+        line += $" | lights {w.Manager.allPoweredLights[0].color}";
         foreach (AudioSource s in Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying && s.clip.length > 5f))
             line += $" | music {s.clip.name} {s.volume:F2}";
         foreach (Transform x in Object.FindObjectsOfType<Transform>().Where(x => x.name.StartsWith("CosmicClone ") || x.name == "SpeedyClock"))
