@@ -63,7 +63,11 @@ static class Program
                 Status(world, shown);
             }
         }
-        for (int i = 0; i < 60; i++) Host.Step(World.Step);
+        for (int i = 0; i < 60; i++)
+        {
+            Host.Step(World.Step);
+            if (i % 20 == 0) Status(world, (int)(Time.time - world.LandedAt));
+        }
         Console.WriteLine($"ship phase; clones left {Object.FindObjectsOfType<Transform>().Count(x => x.name.StartsWith("CosmicClone "))}; errors {Host.Errors}");
         return Host.Errors > 0 ? 1 : 0;
     }

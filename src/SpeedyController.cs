@@ -113,7 +113,7 @@ internal sealed class SpeedyController : MonoBehaviour
     {
         running = timeUp = false;
         placed = false;
-        bonus = 0f;
+        bonus = popupLeft = 0f;
         lastSecond = int.MaxValue;
         pulse = 0f;
         CosmicPlugin.Log.LogInfo("Speedy weather active");
@@ -158,7 +158,7 @@ internal sealed class SpeedyController : MonoBehaviour
             // A node is kept if it is at least 10 m from every clock picked so far. Spacing is
             // dropped once the nodes left are only just enough to reach the count. Each pass
             // removes a node, so the loop always ends.
-            if (!picked.Any(q => Vector3.Distance(pos, q) < 10f) || nodes.Count <= want - picked.Count) picked.Add(pos);
+            if (!picked.Any(q => Vector3.Distance(pos, q) < 10f) || nodes.Count < want - picked.Count) picked.Add(pos);
         }
 
         clockRoot = new GameObject("SpeedyClocks");
