@@ -41,6 +41,7 @@ static class Program
         world.Round.SetMapScreenInfoToCurrentLevel();
         Console.WriteLine("map screen: " + world.Round.mapScreenText.Replace("\n", " / "));
         world.Generate();
+        Console.WriteLine($"scrap multipliers after the spawn: value {world.Manager.scrapValueMultiplier}, amount {world.Manager.scrapAmountMultiplier}");
         for (int i = 0; i < 60; i++) Host.Step(World.Step);
         foreach (GrabbableObject g in Object.FindObjectsOfType<GrabbableObject>())
             Console.WriteLine($"scrap {g.itemProperties.itemName} #{g.NetworkObjectId} at {g.transform.position} value {g.scrapValue} header {g.GetComponentInChildren<ScanNodeProperties>().headerText}"
