@@ -72,8 +72,8 @@ using GameNetcodeStuff;
         /// <summary>
         /// The day is cut into cycles of Period, and the last Duration of each cycle is flipped,
         /// with the 2 seconds before it as the warning. With period 60 and duration 20, into 40 to
-        /// 60 is flipped and 38 to 40 warns. Duration 0 never flips because into stays below
-        /// period, and a duration equal to period flips the whole cycle and never warns.
+        /// 60 is flipped and 38 to 40 warns. Duration 0 never flips (into stays below period) nor
+        /// warns, and a duration equal to period flips the whole cycle and never warns.
         /// </summary>
         private bool Window(out bool warning, out int cycle)
         {
@@ -88,7 +88,7 @@ using GameNetcodeStuff;
             float day = time.globalTime / Mathf.Max(0.01f, time.globalTimeSpeedMultiplier);
             cycle = Mathf.FloorToInt(day / period);
             float into = day - cycle * period;
-            warning = into >= period - duration - 2f && into < period - duration;
+            warning = duration > 0f && into >= period - duration - 2f && into < period - duration;
             return into >= period - duration;
         }
 
