@@ -64,6 +64,7 @@ static class Program
             }
         }
         for (int i = 0; i < 60; i++) Host.Step(World.Step);
+        Ghosts();
         Console.WriteLine($"ship phase; clones left {Object.FindObjectsOfType<Transform>().Count(x => x.name.StartsWith("CosmicClone "))}; errors {Host.Errors}");
         return Host.Errors > 0 ? 1 : 0;
     }
@@ -88,5 +89,20 @@ static class Program
         foreach (Transform x in Object.FindObjectsOfType<Transform>().Where(x => x.name.StartsWith("CosmicClone ") || x.name == "SpeedyClock"))
             line += $" | {x.name} {x.position}";
         Console.WriteLine(line);
+        Ghosts();
+    }
+
+    static string ghosts;
+
+    /// <summary>
+    /// The pieces drawn with a ghost material, with their colliders, each time that changes.
+    /// </summary>
+    static void Ghosts()
+    {
+        string now = string.Join(", ", Object.FindObjectsOfType<GrabbableObject>()
+            .Where(g => g.GetComponent<MeshRenderer>().sharedMaterials[0].name.StartsWith("Ghost"))
+            .Select(g => $"#{g.NetworkObjectId} {g.GetComponent<MeshRenderer>().sharedMaterials[0].name} collider {(g.propColliders[0].enabled ? "on" : "off")}"));
+        if (now != ghosts) Console.WriteLine("ghosts: " + (now == "" ? "none" : now));
+        ghosts = now;
     }
 }
