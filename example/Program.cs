@@ -83,7 +83,8 @@ static class Program
         string line = $"[{t,3}s] day {w.Clock.globalTime:F1}";
         foreach (PlayerControllerB p in w.Round.allPlayerScripts)
             line += $" | {p.playerUsername} {p.transform.position} hp {p.health} "
-                + (p.isInHangarShipRoom ? "ship" : p.isInsideFactory ? "inside" : "outside") + (p.isPlayerDead ? " dead" : "");
+                + (p.isInHangarShipRoom ? "ship" : p.isInsideFactory ? "inside" : "outside") + (p.isPlayerDead ? " dead" : "")
+                + (p.meshContainer.up.y < 0f ? " rolled" : "");
         foreach (TextMeshProUGUI text in Object.FindObjectsOfType<TextMeshProUGUI>().Where(x => x.name.StartsWith("Speedy")))
             line += $" | {text.name} {text.text}";
         RawImage filter = Object.FindObjectsOfType<RawImage>().FirstOrDefault(r => r.name == "SpeedyCometFilter" && r.enabled);

@@ -191,8 +191,8 @@ public sealed class World
     }
 
     /// <summary>
-    /// The level's generation: the scrap, then a turret and a mine at some inside nodes, whose
-    /// Start runs on the next frame.
+    /// The level's generation: the scrap, then a turret and a mine at some inside nodes (two mines
+    /// on the local player's patrol), whose Start runs on the next frame.
     /// </summary>
     public void Generate()
     {
@@ -205,7 +205,7 @@ public sealed class World
             Turret t = turret.AddComponent<Turret>();
             t.aimTransform = Make("TurretAim", Make("TurretMount", turret.transform, Vector3.up * 0.5f).transform).transform;
             Turrets.Add(t);
-            GameObject mine = Make("Landmine", null, Nodes[i] + new Vector3(-4f, 0f, 4f), 21);
+            GameObject mine = Make("Landmine", null, Nodes[i] + new Vector3(-4f, 0f, 0f), 21);
             mine.AddComponent<NetworkObject>().Spawn();
             Mines.Add(mine.AddComponent<Landmine>());
         }
