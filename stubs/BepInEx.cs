@@ -150,10 +150,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
@@ -302,7 +298,6 @@ namespace BepInEx.Logging
         }
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
     }
 }

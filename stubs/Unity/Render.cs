@@ -69,14 +69,11 @@ namespace UnityEngine
 
         public bool HasProperty(string n) => values.ContainsKey(n);
         public void SetFloat(string n, float v) => values[n] = v;
-        public float GetFloat(string n) => values.TryGetValue(n, out object v) && v is float f ? f : 0f;
         public void SetColor(string n, Color v) => values[n] = v;
-        public Color GetColor(string n) => values.TryGetValue(n, out object v) && v is Color c ? c : default;
         public void SetTexture(string n, Texture v) => values[n] = v;
         public Texture GetTexture(string n) => values.TryGetValue(n, out object v) ? v as Texture : null;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public class Renderer : Component
