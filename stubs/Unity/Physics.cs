@@ -93,7 +93,6 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; } = new Vector3(0f, 1f, 0f);
         public float height { get; set; } = 2f;
-        public float radius { get; set; } = 0.4f;
         public CollisionFlags collisionFlags { get; private set; }
         public bool isGrounded => (collisionFlags & CollisionFlags.Below) != 0;
 
