@@ -7,7 +7,6 @@ using Xunit;
 
 public class CeilingTests
 {
-    static GrabbableObject[] Pieces() => Object.FindObjectsOfType<GrabbableObject>();
     static Material[] Mats(GrabbableObject g) => g.GetComponent<MeshRenderer>().sharedMaterials;
     static string Ghost(GrabbableObject g) => Mats(g)[0].name.StartsWith("Ghost") ? Mats(g)[0].name : null;
     static bool ColliderOn(GrabbableObject g) => g.propColliders[0].enabled;
@@ -25,7 +24,7 @@ public class CeilingTests
     {
         World w = GravityDay();
         Plugin.Run(w, 1f);
-        GrabbableObject cup = Pieces().Single(g => g.NetworkObjectId == 2);
+        GrabbableObject cup = Plugin.Pieces().Single(g => g.NetworkObjectId == 2);
         Assert.True(Plugin.Logged("ceiling Cup #2 at (-0.78, -149.50, -30.07): chosen True, landed False"));
         Assert.Equal(World.FacilityCeiling - 0.1f, cup.transform.position.y, 3);
         // The way that was up as it rests on the floor now points down.
@@ -58,10 +57,10 @@ public class CeilingTests
     {
         World w = GravityDay();
         GravityFlip.ArrivalGrace.Value = 0f;
-        var before = Pieces().ToDictionary(g => g, Mats);
+        var before = Plugin.Pieces().ToDictionary(g => g, Mats);
         Plugin.Run(w, 1f);
-        var roof = Pieces().Where(GhostScrap.OnCeiling.Contains).ToList();
-        var floor = Pieces().Except(roof).ToList();
+        var roof = Plugin.Pieces().Where(GhostScrap.OnCeiling.Contains).ToList();
+        var floor = Plugin.Pieces().Except(roof).ToList();
         Assert.Equal(3, roof.Count);
         Assert.All(roof, g => { Assert.Equal("Ghost (ceiling)", Ghost(g)); Assert.False(ColliderOn(g)); });
         Assert.All(floor, g => { Assert.Null(Ghost(g)); Assert.True(ColliderOn(g)); });
@@ -77,7 +76,7 @@ public class CeilingTests
 
         w.Round.ShipLeaveAutomatically();
         Plugin.Run(w, 0.1f);
-        Assert.All(Pieces(), g => { Assert.Equal(before[g], Mats(g)); Assert.True(ColliderOn(g)); });
+        Assert.All(Plugin.Pieces(), g => { Assert.Equal(before[g], Mats(g)); Assert.True(ColliderOn(g)); });
     }
 
     [Fact]
@@ -99,12 +98,12 @@ public class CeilingTests
         Plugin.Land(w, LevelWeatherType.Rainy);
         Plugin.Run(w, 1f);
         Assert.False(Plugin.Logged("ceiling "));
-        Assert.All(Pieces(), g => Assert.Equal(World.FacilityFloor + 0.1f, g.transform.position.y, 3));
+        Assert.All(Plugin.Pieces(), g => Assert.Equal(World.FacilityFloor + 0.1f, g.transform.position.y, 3));
         Assert.All(w.Turrets.Concat<Component>(w.Mines), c => Assert.Equal(World.FacilityFloor, c.transform.position.y, 3));
 
         // After landing a piece spawned on a Gravity day falls as the game lets it.
         w = GravityDay();
-        GrabbableObject cup = Pieces().Single(g => g.NetworkObjectId == 2);
+        GrabbableObject cup = Plugin.Pieces().Single(g => g.NetworkObjectId == 2);
         cup.FallToGround(true);
         Plugin.Run(w, 1f);
         Assert.True(Plugin.Logged("ceiling Cup #2 at (-0.78, -144.10, -30.07): chosen False, landed True"));
@@ -123,7 +122,7 @@ public class CeilingTests
         Plugin.Land(w, GravityWeather.Id);
         Plugin.Run(w, 1f);
         // The hall's ceiling is 14 m up, out of reach; the catwalk near x = 30 is a network prop.
-        foreach (GrabbableObject g in Pieces())
+        foreach (GrabbableObject g in Plugin.Pieces())
         {
             bool roof = !(g is LungProp) && g.transform.position.x >= -20f && g.transform.position.x < 30f;
             Assert.Equal(roof ? World.FacilityCeiling - 0.1f : World.FacilityFloor + 0.1f, g.transform.position.y, 3);
@@ -142,8 +141,8 @@ public class CeilingTests
     {
         World w = GravityDay();
         GravityFlip.ArrivalGrace.Value = 0f;
-        GrabbableObject[] roof = Pieces().Where(GhostScrap.OnCeiling.Contains).ToArray();
-        GrabbableObject held = roof[0], off = roof[1], later = roof[2], floor = Pieces().First(g => !roof.Contains(g));
+        GrabbableObject[] roof = Plugin.Pieces().Where(GhostScrap.OnCeiling.Contains).ToArray();
+        GrabbableObject held = roof[0], off = roof[1], later = roof[2], floor = Plugin.Pieces().First(g => !roof.Contains(g));
         held.isHeld = floor.isHeld = true;
         off.propColliders[0].enabled = false;
         Plugin.Run(w, 1f);

@@ -7,11 +7,6 @@ public class CosmicTests
 {
     static Transform[] Clones(string who = "") => Object.FindObjectsOfType<Transform>().Where(x => x.name.StartsWith("CosmicClone " + who)).ToArray();
 
-    static void Wait(float seconds)
-    {
-        for (float t = 0f; t < seconds; t += World.Step) Host.Step(World.Step);
-    }
-
     // A Cosmic day with a 2 s grace and each given player stepped off onto the ground at x = 8.
     static World Day(params string[] off)
     {
@@ -30,24 +25,24 @@ public class CosmicTests
     public void AStillPlayerIsHitByHisOwnCloneOncePerWindow()
     {
         World w = Day("Alice");
-        Wait(0.5f);
+        Plugin.Frames(0.5f);
         Assert.True(Plugin.Logged("Cosmic weather active"));
         Assert.True(Plugin.Logged("Alice touched the ground outside the ship"));
         Assert.False(Plugin.Logged("Bob touched"));
         // Grace 2 s, then the generator; the clone comes half an interval later and grows for
         // the other half.
-        Wait(1.8f);
+        Plugin.Frames(1.8f);
         Assert.Empty(Clones());
-        Wait(0.4f);
+        Plugin.Frames(0.4f);
         Transform clone = Assert.Single(Clones());
         Assert.Equal("CosmicClone Alice", clone.name);
         Assert.True(Vector3.Distance(clone.position, w.Local.transform.position) < 0.01f);
         Assert.Equal(100, w.Local.health);
-        Wait(0.5f);
+        Plugin.Frames(0.5f);
         Assert.Equal(60, w.Local.health);
-        Wait(1.5f);
+        Plugin.Frames(1.5f);
         Assert.Equal(60, w.Local.health);
-        Wait(0.5f);
+        Plugin.Frames(0.5f);
         Assert.Equal(20, w.Local.health);
         Assert.All(Clones(), c => Assert.Equal("CosmicClone Alice", c.name));
     }
@@ -59,12 +54,12 @@ public class CosmicTests
         {
             World w = Day(who);
             CosmicPlugin.SafeInShip.Value = safe;
-            Wait(0.5f);
+            Plugin.Frames(0.5f);
             // Back on the ship's floor by Alice, who stays in the ship, and the clones follow.
             PlayerControllerB p = w.Round.allPlayerScripts.First(x => x.playerUsername == who);
             p.transform.position = new Vector3(0.3f, 0f, 0f);
             p.isInHangarShipRoom = true;
-            Wait(4f);
+            Plugin.Frames(4f);
             Assert.NotEmpty(Clones(who));
             Assert.Equal(safe || who == "Bob" ? 100 : 60, w.Local.health);
         }
@@ -75,18 +70,18 @@ public class CosmicTests
     {
         World w = Day("Alice", "Bob");
         CosmicPlugin.HitRadius.Value = 0f;
-        Wait(6f);
+        Plugin.Frames(6f);
         Assert.Equal(3, Clones("Alice").Length);
         Assert.Equal(3, Clones("Bob").Length);
         Assert.All(w.Round.allPlayerScripts, p => Assert.Equal(AnimatorCullingMode.AlwaysAnimate, p.playerBodyAnimator.cullingMode));
 
         w.Other.DamagePlayer(100);
-        Wait(0.1f);
+        Plugin.Frames(0.1f);
         Assert.Empty(Clones("Bob"));
         Assert.Equal(3, Clones("Alice").Length);
 
         w.Round.ShipLeaveAutomatically();
-        Wait(0.1f);
+        Plugin.Frames(0.1f);
         Assert.True(Plugin.Logged("Cosmic weather ended"));
         Assert.Empty(Clones());
         Assert.All(w.Round.allPlayerScripts, p => Assert.Equal(AnimatorCullingMode.CullUpdateTransforms, p.playerBodyAnimator.cullingMode));

@@ -29,11 +29,6 @@ public class GravityTests
         p.isInsideFactory = true;
     }
 
-    static void Frames(float seconds)
-    {
-        for (float t = 0f; t < seconds; t += World.Step) Host.Step(World.Step);
-    }
-
     static float Volume(string clip) =>
         Object.FindObjectsOfType<AudioSource>().Where(s => s.clip != null && s.clip.name == clip).Sum(s => s.volume);
 

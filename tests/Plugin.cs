@@ -73,5 +73,15 @@ public static class Plugin
         for (float t = 0f; t < seconds; t += World.Step) w.Tick();
     }
 
+    /// <summary>
+    /// Frames with no route driving the players.
+    /// </summary>
+    public static void Frames(float seconds)
+    {
+        for (float t = 0f; t < seconds; t += World.Step) Host.Step(World.Step);
+    }
+
+    public static GrabbableObject[] Pieces() => UnityEngine.Object.FindObjectsOfType<GrabbableObject>();
+
     public static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
 }

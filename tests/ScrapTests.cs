@@ -6,8 +6,6 @@ using Xunit;
 
 public class ScrapTests
 {
-    static GrabbableObject[] Pieces() => UnityEngine.Object.FindObjectsOfType<GrabbableObject>();
-
     [Fact]
     public void WeatherScalesTheSpawnsMultipliersAndPutsThemBackEvenWhenItThrows()
     {
@@ -15,8 +13,8 @@ public class ScrapTests
         (w.Manager.scrapValueMultiplier, w.Manager.scrapAmountMultiplier) = (2f, 1.5f); // the moon's own
         Plugin.Land(w, SpeedyWeather.Id);
         Assert.True(Plugin.Logged("scrap for Speedy: value x1.5 (2 -> 3), amount x0.8 (1.5 -> 1.2)"));
-        Assert.Equal(12, Pieces().Length); // 10 x 1.5 x 0.8
-        Assert.Equal(240, Pieces().OfType<LungProp>().Single().scrapValue); // 80 x 2 x 1.5
+        Assert.Equal(12, Plugin.Pieces().Length); // 10 x 1.5 x 0.8
+        Assert.Equal(240, Plugin.Pieces().OfType<LungProp>().Single().scrapValue); // 80 x 2 x 1.5
         Assert.Equal((2f, 1.5f), (w.Manager.scrapValueMultiplier, w.Manager.scrapAmountMultiplier));
 
         // An item without a prefab makes the spawn throw half-way.
@@ -37,8 +35,8 @@ public class ScrapTests
             World w = Plugin.NewWorld();
             GoldScrap.Enabled.Value = false;
             Plugin.Land(w, CosmicWeather.Id);
-            var plain = Pieces().ToDictionary(g => g.NetworkObjectId, g => g.scrapValue);
-            GrabbableObject cup = Pieces().First(g => g.itemProperties.itemName == "Cup");
+            var plain = Plugin.Pieces().ToDictionary(g => g.NetworkObjectId, g => g.scrapValue);
+            GrabbableObject cup = Plugin.Pieces().First(g => g.itemProperties.itemName == "Cup");
             w.Hud.itemsToBeDisplayed.Add(cup);
             w.Hud.DisplayNewScrapFound();
             Assert.Equal(new[] { "CollectScrapSmall" }, sounds);
@@ -47,7 +45,7 @@ public class ScrapTests
             w = Plugin.NewWorld();
             Plugin.Settings.Single(s => s.Section == "Weather" && s.Key == "GoldChance").Value = 1f;
             Plugin.Land(w, CosmicWeather.Id);
-            GrabbableObject[] pieces = Pieces();
+            GrabbableObject[] pieces = Plugin.Pieces();
             // The value sync sets each value again; a second sync changes nothing.
             w.Manager.SyncScrapValuesClientRpc(pieces.Select(g => new Unity.Netcode.NetworkObjectReference(g.NetworkObject)).ToArray(),
                 pieces.Select(g => g.scrapValue).ToArray());
