@@ -11,6 +11,8 @@ internal static class GravityWeather
     /// Placeholder until Install sets the real index. Ready gates its use.
     /// </summary>
     public static LevelWeatherType Id = (LevelWeatherType)(-3);
+    // The effect object, kept across scenes so that a TimeOfDay made by hosting again reuses it.
+    static GameObject worldObject;
 
     public static void Install(TimeOfDay tod)
     {
@@ -18,8 +20,8 @@ internal static class GravityWeather
         int id = Array.FindIndex(tod.effects, e => e != null && e.name == Name);
         if (id < 0)
         {
-            // Kept inactive and across scene loads.
-            GameObject go = new GameObject("GravityWorld");
+            // Kept inactive and across scene loads, and made once.
+            GameObject go = worldObject != null ? worldObject : (worldObject = new GameObject("GravityWorld"));
             go.SetActive(false);
             Object.DontDestroyOnLoad(go);
             WeatherEffect effect = new WeatherEffect

@@ -19,6 +19,12 @@ public class WeatherTests
         AccessTools.Method(typeof(StartOfRound), "Start").Invoke(w.Round, null);
         Assert.Equal(names, w.Clock.effects.Select(e => e.name));
         Assert.Equal(8, (int)SpeedyWeather.Id);
+
+        // Hosting again on a new scene reuses the effect objects kept from the last.
+        Plugin.NewWorld();
+        var kept = UnityEngine.Object.FindObjectsOfType<UnityEngine.Transform>(true);
+        Assert.Single(kept, t => t.name == "SpeedyWorld");
+        Assert.Single(kept, t => t.name == "GravityWorld");
     }
 
     [Fact]

@@ -33,6 +33,9 @@ using UnityEngine;
         /// </summary>
         public static LevelWeatherType Id = (LevelWeatherType)(-4);
 
+        // The effect object, kept across scenes so that a TimeOfDay made by hosting again reuses it.
+        static GameObject worldObject;
+
         // Adds the Speedy weather effect to the day's effects once, with an inactive effect
         // object, and takes its index as the weather id.
         public static void Install(TimeOfDay tod)
@@ -42,7 +45,7 @@ using UnityEngine;
             int existing = Array.FindIndex(tod.effects, e => e != null && e.name == Name);
             if (existing < 0)
             {
-                var effect = new GameObject("SpeedyWorld");
+                var effect = worldObject != null ? worldObject : (worldObject = new GameObject("SpeedyWorld"));
                 effect.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(effect); // the weather outlives the scene
                 var w = new WeatherEffect
