@@ -52,7 +52,7 @@ internal sealed class CosmicController : MonoBehaviour
         s.dopplerLevel = 0f;
         s.Play();
         // The object is destroyed 0.2 s after the clip ends.
-        Destroy(g, c.length + RotateLerp);
+        Destroy(g, c.length + 0.2f);
     }
 
     /// <summary>

@@ -321,7 +321,7 @@ internal sealed class SpeedyController : MonoBehaviour
         var canvas = hud.clockNumber.canvas != null ? hud.clockNumber.canvas.rootCanvas : null;
         if (canvas == null) return false;
 
-        timer = MakeText(hud.clockNumber, canvas, "SpeedyCountdown", TouchRadius, -150f);
+        timer = MakeText(hud.clockNumber, canvas, "SpeedyCountdown", 1.1f, -150f);
         popup = MakeText(hud.clockNumber, canvas, "SpeedyClockPopup", 0.8f, -205f);
         popup.gameObject.SetActive(false);
         return true;

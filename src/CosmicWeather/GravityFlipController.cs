@@ -88,7 +88,7 @@ using GameNetcodeStuff;
             float day = time.globalTime / Mathf.Max(0.01f, time.globalTimeSpeedMultiplier);
             cycle = Mathf.FloorToInt(day / period);
             float into = day - cycle * period;
-            warning = duration > 0f && into >= period - duration - 2f && into < period - duration;
+            warning = duration > 0f && into >= period - duration - GravityFlip.WarningSeconds && into < period - duration;
             return into >= period - duration;
         }
 
