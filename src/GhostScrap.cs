@@ -9,7 +9,7 @@ using UnityEngine;
 /// Scrap on the side opposite this client's own gravity is tinted see-through and its colliders
 /// are turned off. Per client: what the other players see is theirs.
 /// </summary>
-internal sealed partial class GhostScrap {
+internal sealed class GhostScrap {
     private const float Opacity = 0.45f;
     private static readonly Color CeilingTint = new Color(1f, 0.18f, 0.12f);
     private static readonly Color FloorTint = new Color(0.2f, 0.5f, 1f);
@@ -99,7 +99,7 @@ internal sealed partial class GhostScrap {
     private void Make(GrabbableObject g, bool ceiling) {
         Material m = Mat(ceiling);
         // Everything that draws, not the top renderer: most scrap keeps its rig in a child.
-        var rs = ((Component)g).GetComponentsInChildren<Renderer>(true)
+        var rs = g.GetComponentsInChildren<Renderer>(true)
             .Where(r => r is MeshRenderer || r is SkinnedMeshRenderer).ToArray();
         // The materials are saved before the swap below overwrites them.
         var ghost = new Ghost {

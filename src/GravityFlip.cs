@@ -117,15 +117,15 @@ internal static class GravityFlipPatches {
     private static readonly MethodInfo Move = AccessTools.Method(typeof(CharacterController), nameof(CharacterController.Move));
     private static readonly FieldInfo FlipCamera = AccessTools.Field(typeof(IngamePlayerSettings), nameof(IngamePlayerSettings.flipCamera));
 
-    private static bool Uses(System.Reflection.MethodBase m) {
+    private static bool Uses(MethodBase m) {
         // Only methods with a body can be read.
         if (m.IsAbstract || m.IsGenericMethod || m.GetMethodBody() == null) { return false; }
         return PatchProcessor.ReadMethodBody(m).Any(i =>
             Equals(i.Value, GetGrounded) || Equals(i.Value, Move) || Equals(i.Value, FlipCamera));
     }
-    private static IEnumerable<System.Reflection.MethodBase> TargetMethods() {
+    private static IEnumerable<MethodBase> TargetMethods() {
         var found = AccessTools.GetDeclaredMethods(typeof(PlayerControllerB))
-            .Where(Uses).Cast<System.Reflection.MethodBase>().ToList();
+            .Where(Uses).ToList();
         // Logs which methods matched, since the list follows the game's code.
         CosmicPlugin.Log.LogInfo("gravity flip patches: " + string.Join(", ", found.Select(m => m.Name)));
         return found;

@@ -308,8 +308,7 @@ internal sealed class SpeedyController : MonoBehaviour
             popup.text = $"+{SpeedyWeather.ClockSeconds.Value:0}";
             // Fully opaque until the last 0.5 s, then it fades out. Meanwhile it drifts up 20
             // units per second, 30 in all.
-            var c = new Color(0.55f, 1f, 0.45f, Mathf.Clamp01(popupLeft / 0.5f));
-            popup.color = c;
+            popup.color = new Color(0.55f, 1f, 0.45f, Mathf.Clamp01(popupLeft / 0.5f));
             popup.rectTransform.anchoredPosition = new Vector2(0f, -205f + (1.5f - popupLeft) * 20f);
         }
     }

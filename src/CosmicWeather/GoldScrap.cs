@@ -51,8 +51,8 @@ using BepInEx.Configuration;
             {
                 // The hash uses only the object's id and the seed, so every client makes the same
                 // choice without a message. unchecked lets the products wrap.
-                int h = (int)g.NetworkObjectId * -2048144777 + round.randomMapSeed * -1028477379 + unchecked((int)0x9E3779B9);
-                h = (h ^ (int)((uint)h >> 16)) * unchecked((int)0x9E3779B1);
+                int h = (int)g.NetworkObjectId * -2048144777 + round.randomMapSeed * -1028477379 + (int)0x9E3779B9;
+                h = (h ^ (int)((uint)h >> 16)) * (int)0x9E3779B1;
                 h = h ^ (int)((uint)h >> 13);
                 // a weather's own chance replaces the preset's wherever the level is under one
                 float p = roundManager.currentLevel != null && WeatherScrap.GoldChance(roundManager.currentLevel.currentWeather, out float w)
