@@ -85,13 +85,13 @@ internal static class GravityFlip {
     public static CollisionFlags Move(CharacterController c, Vector3 v) {
         if (!Applies(c)) { return c.Move(v); }
         v.y = -v.y;
-        float dy = c.transform.position.y;
+        float y = c.transform.position.y;
         // The player is at the limit only when this step would reach it and no ceiling is within
         // reach. Under a ceiling the player keeps rising until it meets it.
-        atLimit = dy + v.y >= limitY && !CeilingAbove(c);
+        atLimit = y + v.y >= limitY && !CeilingAbove(c);
         if (atLimit) {
             // The remaining distance up to the limit, and XZ stops.
-            v.y = Mathf.Max(0f, limitY - dy);
+            v.y = Mathf.Max(0f, limitY - y);
             v.x = 0f;
             v.z = 0f;
         }

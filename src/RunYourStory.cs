@@ -274,7 +274,7 @@ static class CosmicPatches
 
 	static IEnumerable<CodeInstruction> SwapToString(IEnumerable<CodeInstruction> code)
 	{
-		var tog = AccessTools.Method(typeof(CosmicWeather), nameof(CosmicWeather.WeatherName));
+		var weatherName = AccessTools.Method(typeof(CosmicWeather), nameof(CosmicWeather.WeatherName));
 		var list = code.ToList();
 		// Stops one short because each match reads the next instruction too.
 		for (int i = 0; i < list.Count - 1; i++)
@@ -285,7 +285,7 @@ static class CosmicPatches
 				// The prefix becomes a Nop and its labels move onto the new call, so branches that
 				// targeted the pair still land on the name lookup.
 				list[i] = new CodeInstruction(OpCodes.Nop);
-				list[i + 1] = new CodeInstruction(OpCodes.Call, tog) { labels = labels };
+				list[i + 1] = new CodeInstruction(OpCodes.Call, weatherName) { labels = labels };
 			}
 		return list;
 	}

@@ -270,9 +270,9 @@ internal sealed class SpeedyController : MonoBehaviour
         rt.localRotation = Quaternion.identity; rt.localScale = Vector3.one;
 
         filter = go.AddComponent<RawImage>();
-        var source2 = CosmicWeather.Assets.transform.Find("CometScreenFilter").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_MainTex");
-        source2.wrapMode = TextureWrapMode.Repeat;
-        filter.texture = source2;
+        var texture = CosmicWeather.Assets.transform.Find("CometScreenFilter").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_MainTex");
+        texture.wrapMode = TextureWrapMode.Repeat;
+        filter.texture = texture;
         // Width 2 tiles the texture twice. The Repeat wrap mode set above is what makes UVs
         // outside 0 to 1 tile.
         filter.uvRect = new Rect(0f, -1f, 2f, 2f);

@@ -42,28 +42,28 @@ using UnityEngine;
         {
             // Looking the effect up by name lets a second Install on the same TimeOfDay reuse its
             // index instead of appending again.
-            int existing = Array.FindIndex(tod.effects, e => e != null && e.name == Name);
-            if (existing < 0)
+            int id = Array.FindIndex(tod.effects, e => e != null && e.name == Name);
+            if (id < 0)
             {
-                var effect = worldObject != null ? worldObject : (worldObject = new GameObject("SpeedyWorld"));
-                effect.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(effect); // the weather outlives the scene
+                var world = worldObject != null ? worldObject : (worldObject = new GameObject("SpeedyWorld"));
+                world.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(world); // the weather outlives the scene
                 var w = new WeatherEffect
                 {
                     name = Name,
-                    effectObject = effect,
+                    effectObject = world,
                     effectPermanentObject = null,
                     lerpPosition = false,
                     sunAnimatorBool = ""
                 };
                 // The new entry's index is the old length: with 10 effects it becomes index 10.
-                existing = tod.effects.Length;
+                id = tod.effects.Length;
                 tod.effects = tod.effects.Append(w).ToArray();
             }
             // Id is a position in tod.effects, so comparisons with currentLevelWeather only mean
             // Speedy once this has run. Ready marks that point.
-            Id = (LevelWeatherType)existing;
+            Id = (LevelWeatherType)id;
             Ready = true;
-            CosmicPlugin.Log.LogInfo("Speedy installed as weather id " + existing);
+            CosmicPlugin.Log.LogInfo("Speedy installed as weather id " + id);
         }
     }
